@@ -121,6 +121,7 @@ namespace AxonSense.Controllers
         }
         // --- GRAFİK VERİSİ SİSTEMİ ---
         private static Queue<GrafikVerisi> _gecmisVeriler = new Queue<GrafikVerisi>();
+        private static readonly object _gecmisKilidi = new object(); // Kuyruk eşzamanlı isteklere karşı bununla kilitlenir
 
         // -- SON KAYIT ZAMANI TAKİBİ ---
         private static DateTime _sonKayitZamani = DateTime.MinValue;
@@ -144,31 +145,34 @@ namespace AxonSense.Controllers
 
                 if (is5DakikalikSaat)
                 {
-                    // Çift kaydı önlemek için, son Kaydın üzerinden en az 1 dakika geçmiş olmalı
-                    // Böylece aynı dakika içinde birden fazla grafik verisi eklenmez
-                    if ((suAn - _sonKayitZamani).TotalMinutes >= 1.0)
+                    lock (_gecmisKilidi)
                     {
-                        _gecmisVeriler.Enqueue(new GrafikVerisi
+                        // Çift kaydı önlemek için, son Kaydın üzerinden en az 1 dakika geçmiş olmalı
+                        // Böylece aynı dakika içinde birden fazla grafik verisi eklenmez
+                        if ((suAn - _sonKayitZamani).TotalMinutes >= 1.0)
                         {
-                            saat = suAn.ToString("HH:mm"),
-                            sicaklik = veri.sicaklik,
-                            nem = veri.nem,
-                            mq135Yuzde = veri.mq135Yuzde,
-                            mq2Yuzde = veri.mq2Yuzde,
-                            co2 = veri.co2,
-                            nh3 = veri.nh3,
-                            voc = veri.voc,
-                            co = veri.co,
-                            lpg = veri.lpg,
-                            duman = veri.duman,
-                            dogalgaz = veri.dogalgaz,
-                            h2 = veri.h2
+                            _gecmisVeriler.Enqueue(new GrafikVerisi
+                            {
+                                saat = suAn.ToString("HH:mm"),
+                                sicaklik = veri.sicaklik,
+                                nem = veri.nem,
+                                mq135Yuzde = veri.mq135Yuzde,
+                                mq2Yuzde = veri.mq2Yuzde,
+                                co2 = veri.co2,
+                                nh3 = veri.nh3,
+                                voc = veri.voc,
+                                co = veri.co,
+                                lpg = veri.lpg,
+                                duman = veri.duman,
+                                dogalgaz = veri.dogalgaz,
+                                h2 = veri.h2
 
-                        });
-                        while (_gecmisVeriler.Count > 2016) _gecmisVeriler.Dequeue();
+                            });
+                            while (_gecmisVeriler.Count > 2016) _gecmisVeriler.Dequeue();
 
-                        // KAYIT ZAMANINI GÜNCELLE
-                        _sonKayitZamani = suAn;
+                            // KAYIT ZAMANINI GÜNCELLE
+                            _sonKayitZamani = suAn;
+                        }
                     }
                 }
 
@@ -202,7 +206,10 @@ namespace AxonSense.Controllers
         [HttpGet("KontrolPanel/GrafikVerisiGetir")]
         public IActionResult GrafikVerisiGetir()
         {
-            return Json(_gecmisVeriler.ToList());
+            lock (_gecmisKilidi)
+            {
+                return Json(_gecmisVeriler.ToList());
+            }
         }
     }
 }
