@@ -38,29 +38,29 @@ namespace AxonSense.Services
         // --- ANOMALİ KONTROL FONKSİYONU ---
         public async Task AnomaliKontroluYap(SensorModel veri)
         {
-            var anormaliyerTespitEdildiMi = new List<string>();
+            var tespitEdilenAnomaliler = new List<string>();
 
             // Nem ve Sıcaklık Kontrolü
             if (veri.sicaklik > SicaklikUstLimit || veri.sicaklik < SicaklikAltLimit)
-                anormaliyerTespitEdildiMi.Add($"Sıcaklık: {veri.sicaklik:F1}°C (Limit: {SicaklikUstLimit})");
+                tespitEdilenAnomaliler.Add($"Sıcaklık: {veri.sicaklik:F1}°C (Limit: {SicaklikUstLimit})");
 
             if (veri.nem < NemAltLimit || veri.nem > NemUstLimit)
-                anormaliyerTespitEdildiMi.Add($"Nem: %{veri.nem:F1} (Limit: {NemAltLimit}-{NemUstLimit})");
+                tespitEdilenAnomaliler.Add($"Nem: %{veri.nem:F1} (Limit: {NemAltLimit}-{NemUstLimit})");
 
             // Gaz Sensörleri Kontrolü
-            if (veri.co2 > CO2Limit) anormaliyerTespitEdildiMi.Add($"CO2: {veri.co2:F1} ppm (Sınır: {CO2Limit})");
-            if (veri.nh3 > NH3Limit) anormaliyerTespitEdildiMi.Add($" NH3: {veri.nh3:F1} ppm (Sınır: {NH3Limit})");
-            if (veri.voc > VOCLimit) anormaliyerTespitEdildiMi.Add($"VOC/Alkol: {veri.voc:F1} ppm (Sınır: {VOCLimit})");
-            if (veri.co > COLimit) anormaliyerTespitEdildiMi.Add($"CO: {veri.co:F1} ppm (Sınır: {COLimit})");
-            if (veri.lpg > LPGLimit) anormaliyerTespitEdildiMi.Add($"LPG: {veri.lpg:F1} ppm (Sınır: {LPGLimit})");
-            if (veri.duman > DumanLimit) anormaliyerTespitEdildiMi.Add($"Duman: {veri.duman:F1} ppm (Sınır: {DumanLimit})");
-            if (veri.dogalgaz > DogalgazLimit) anormaliyerTespitEdildiMi.Add($"Doğalgaz: {veri.dogalgaz:F1} ppm (Sınır: {DogalgazLimit})");
-            if (veri.h2 > H2Limit) anormaliyerTespitEdildiMi.Add($"H2: {veri.h2:F1} ppm (Sınır: {H2Limit})");
-            if (veri.mq135Yuzde > MQ135YuzdeLimit) anormaliyerTespitEdildiMi.Add($"Hava Temizlik: %{veri.mq135Yuzde:F1} (Sınır: %{MQ135YuzdeLimit})");
-            if (veri.mq2Yuzde > MQ2YuzdeLimit) anormaliyerTespitEdildiMi.Add($"Gaz/Duman: %{veri.mq2Yuzde:F1} (Sınır: %{MQ2YuzdeLimit})");
+            if (veri.co2 > CO2Limit) tespitEdilenAnomaliler.Add($"CO2: {veri.co2:F1} ppm (Sınır: {CO2Limit})");
+            if (veri.nh3 > NH3Limit) tespitEdilenAnomaliler.Add($" NH3: {veri.nh3:F1} ppm (Sınır: {NH3Limit})");
+            if (veri.voc > VOCLimit) tespitEdilenAnomaliler.Add($"VOC/Alkol: {veri.voc:F1} ppm (Sınır: {VOCLimit})");
+            if (veri.co > COLimit) tespitEdilenAnomaliler.Add($"CO: {veri.co:F1} ppm (Sınır: {COLimit})");
+            if (veri.lpg > LPGLimit) tespitEdilenAnomaliler.Add($"LPG: {veri.lpg:F1} ppm (Sınır: {LPGLimit})");
+            if (veri.duman > DumanLimit) tespitEdilenAnomaliler.Add($"Duman: {veri.duman:F1} ppm (Sınır: {DumanLimit})");
+            if (veri.dogalgaz > DogalgazLimit) tespitEdilenAnomaliler.Add($"Doğalgaz: {veri.dogalgaz:F1} ppm (Sınır: {DogalgazLimit})");
+            if (veri.h2 > H2Limit) tespitEdilenAnomaliler.Add($"H2: {veri.h2:F1} ppm (Sınır: {H2Limit})");
+            if (veri.mq135Yuzde > MQ135YuzdeLimit) tespitEdilenAnomaliler.Add($"Hava Temizlik: %{veri.mq135Yuzde:F1} (Sınır: %{MQ135YuzdeLimit})");
+            if (veri.mq2Yuzde > MQ2YuzdeLimit) tespitEdilenAnomaliler.Add($"Gaz/Duman: %{veri.mq2Yuzde:F1} (Sınır: %{MQ2YuzdeLimit})");
 
             // Eğer herhangi bir limit aşılmışsa
-            if (anormaliyerTespitEdildiMi.Count > 0)
+            if (tespitEdilenAnomaliler.Count > 0)
             {
                 TimeSpan gecenSure = DateTime.Now - _sonMesajZamani;
 
@@ -69,7 +69,7 @@ namespace AxonSense.Services
                 {
                     string uyariMesaji = "*AxonSense*\n\n" +
                                          "Aşağıdaki değerler güvenli aralığın dışına çıktı:\n\n" +
-                                         string.Join("\n", anormaliyerTespitEdildiMi) +
+                                         string.Join("\n", tespitEdilenAnomaliler) +
                                          "\n\nLütfen sistemi kontrol edin.";
 
                     bool gonderimDurumu = await _whatsappServisi.MesajGonder(_adminTelefon, uyariMesaji);
