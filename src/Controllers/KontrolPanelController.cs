@@ -104,7 +104,7 @@ namespace AxonSense.Controllers
         private static SensorModel _sonSensorVerisi = new SensorModel();
         private static string _sonSensorGuncelleme = "Veri Bekleniyor...";
 
-        // --- 1. TEST MESAJI ATMA FONKSİYONU ---
+        // --- TEST MESAJI ATMA FONKSİYONU ---
         [HttpGet("KontrolPanel/WhatsAppTest")]
         public async Task<IActionResult> WhatsAppTest()
         {
